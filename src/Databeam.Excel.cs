@@ -200,17 +200,17 @@ namespace EvbeVex.Databeam
                 {
                     if (objBook != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objBook);
                         objBook = null;
                     }
                     // The order is book, then workbooks collection, then application, matching how
                     // they were obtained. Each field is set to null so a later call sees nothing
                     // left to release.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                            objWorkBooks);
                     objWorkBooks = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                            objExcelApp);
                     objExcelApp = null;
                     // After releasing you need to dispose objects. (see the
@@ -223,6 +223,32 @@ namespace EvbeVex.Databeam
                     GC.Collect();
                 }
                 catch (Exception ex) { _Except = ex; }
+            }
+        }
+        /// <summary>
+        /// Looks a ProgID up in the COM registry. Where the runtime has no COM (Mono), the class
+        /// of the same full name in the assembly named by the ProgID's first part is taken, for
+        /// example Excel.Application from Excel.dll; null where there is none.
+        /// </summary>
+        private static Type GetTypeFromProgID(string progID)
+        {
+            try
+            {
+                return Type.GetTypeFromProgID(progID);
+            }
+            catch (NotImplementedException)
+            {
+                return Type.GetType(progID + ", " + progID.Split('.')[0]);
+            }
+        }
+        /// <summary>
+        /// Releases a COM wrapper. Objects that are not COM wrappers have nothing to release.
+        /// </summary>
+        private static void ReleaseComObject(Object o)
+        {
+            if (System.Runtime.InteropServices.Marshal.IsComObject(o))
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
             }
         }
         /// <summary>
@@ -241,7 +267,7 @@ namespace EvbeVex.Databeam
             // default.
             unknown = Type.Missing;
             // Check if Excel is installed progId check.
-            excelApp = Type.GetTypeFromProgID("Excel.Application");
+            excelApp = GetTypeFromProgID("Excel.Application");
             if (excelApp == null)
             {
                 _ReturnCode = 1;        // Error.
@@ -397,11 +423,11 @@ namespace EvbeVex.Databeam
                             null);
                         // Each sheet wrapper is released inside the loop so that the loop does not
                         // build up references to Excel.
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheets);
                     objSheets = null;
                     _Sheets = arr_sheets;
@@ -557,10 +583,10 @@ namespace EvbeVex.Databeam
                         new Object[] { _UpdateLinksOnSave });
                     // Option objects are released right away so that Excel is not kept alive by
                     // stray references.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objDefWebOptions);
                     objDefWebOptions = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objWebOptions);
                     objWebOptions = null;
                 }
@@ -600,11 +626,11 @@ namespace EvbeVex.Databeam
                             null,
                             objSheet,
                             null);
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheets);
                     objSheets = null;
                     _Sheets = arr_sheets;
@@ -655,11 +681,11 @@ namespace EvbeVex.Databeam
                                 null);
                         }
                         catch { _Cells[k - 1] = null; }
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objUsedRange);
                         objUsedRange = null;
 
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
@@ -745,13 +771,13 @@ namespace EvbeVex.Databeam
                             null,
                             objResize,
                             new Object[] { _Cells[m-1] });
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objResize);
                         objResize = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objUsedRange);
                         objUsedRange = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
@@ -818,10 +844,10 @@ namespace EvbeVex.Databeam
                         null,
                         objPublish,
                         new Object[] { true });
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objPublish);
                     objPublish = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objPublishObjs);
                     objPublishObjs = null;
                 }
@@ -899,13 +925,13 @@ namespace EvbeVex.Databeam
                         objResize,
                         new Object[] { _Cells[ SheetIndex - 1 ] });
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objResize);
                     objResize = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objUsedRange);
                     objUsedRange = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheet);
                     objSheet = null;
                 }
@@ -969,10 +995,10 @@ namespace EvbeVex.Databeam
                         null,
                         objPublish,
                         new Object[] { true });
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objPublish);
                     objPublish = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objPublishObjs);
                     objPublishObjs = null;
                 }
@@ -1037,13 +1063,13 @@ namespace EvbeVex.Databeam
                         objResize,
                         new Object[] { _Cells[ SheetIndex - 1 ] });
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objResize);
                     objResize = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objUsedRange);
                     objUsedRange = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheet);
                     objSheet = null;
                 }
@@ -1238,13 +1264,13 @@ namespace EvbeVex.Databeam
                         objResize,
                         new Object[] { _Cells[ SheetIndex - 1 ] });
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objResize);
                     objResize = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objUsedRange);
                     objUsedRange = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheet);
                     objSheet = null;
                 }
@@ -1445,13 +1471,13 @@ namespace EvbeVex.Databeam
                         objResize,
                         new Object[] { _Cells[ SheetIndex - 1 ] });
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objResize);
                     objResize = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objUsedRange);
                     objUsedRange = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                    ReleaseComObject(
                         objSheet);
                     objSheet = null;
                 }
@@ -1642,13 +1668,13 @@ namespace EvbeVex.Databeam
                             null,
                             objResize,
                             new Object[] { _Cells[m-1] });
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objResize);
                         objResize = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objUsedRange);
                         objUsedRange = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
@@ -1815,13 +1841,13 @@ namespace EvbeVex.Databeam
                             null,
                             objResize,
                             new Object[] { _Cells[m-1] });
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objResize);
                         objResize = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objUsedRange);
                         objUsedRange = null;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        ReleaseComObject(
                             objSheet);
                         objSheet = null;
                     }
@@ -2169,7 +2195,7 @@ namespace EvbeVex.Databeam
                 try
                 {
                     // Create the Outlook application using late binding.
-                    Type outlookApp = Type.GetTypeFromProgID(
+                    Type outlookApp = GetTypeFromProgID(
                         "Outlook.Application");
                     // If Outlook is not registered, GetTypeFromProgID returns null and
                     // CreateInstance throws. The catch then reports code 2.
