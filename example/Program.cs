@@ -4,8 +4,9 @@ using System.IO;
 namespace EvbeVex.Databeam.Example
 {
     /// <summary>
-    /// Example &lt;workbook&gt; &lt;output folder&gt;: opens the workbook, prints each sheet's
-    /// grid and saves it as HTML, text, CSV, XML, .xlsx and .xls into the folder.
+    /// Example &lt;workbook&gt; &lt;output folder&gt; [&lt;smtp server&gt; &lt;from&gt; &lt;to&gt;]:
+    /// opens the workbook, prints each sheet's grid and saves it as HTML, text, CSV, XML, .xlsx
+    /// and .xls into the folder; with a server, mails sheet 1's page and shows it in Outlook.
     /// </summary>
     internal static class Program
     {
@@ -13,7 +14,7 @@ namespace EvbeVex.Databeam.Example
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: Example <workbook> <output folder>");
+                Console.Error.WriteLine("usage: Example <workbook> <output folder> [<smtp server> <from> <to>]");
                 return 1;
             }
             string folder = Directory.CreateDirectory(args[1]).FullName;
@@ -44,6 +45,12 @@ namespace EvbeVex.Databeam.Example
                 Console.WriteLine("XlsToXml: {0}", excel.XlsToXml(1, Path.Combine(folder, "workbook.xml")));
                 Console.WriteLine("XlsToXlsx: {0}", excel.XlsToXlsx(Path.Combine(folder, "workbook.xlsx")));
                 Console.WriteLine("XlsxToXls: {0}", excel.XlsxToXls(Path.Combine(folder, "workbook.xls")));
+                if (args.Length >= 5)
+                {
+                    Console.WriteLine("SendHTMLMail: {0}",
+                        excel.SendHTMLMail(page, args[3], args[4], "Sheet 1", args[2], "", ""));
+                    Console.WriteLine("OutlookMail: {0}", excel.OutlookMail(page, args[4], "Sheet 1"));
+                }
             }
             return 0;
         }
