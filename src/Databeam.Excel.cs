@@ -878,7 +878,7 @@ namespace EvbeVex.Databeam
             _ReturnCode = 0;    // Optimistic.
             if (objBook != null && objExcelApp != null && excelApp != null)
             {
-                string sheetTitle = "";
+                string sheetTitle = _Sheets[SheetIndex - 1];
                 // SheetIndex is 1-based, so 1 addresses _Cells[0]. A null grid skips the
                 // write-back but still saves.
                 if (_Cells[SheetIndex - 1] != null)

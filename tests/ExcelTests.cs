@@ -180,6 +180,9 @@ namespace EvbeVex.Databeam.Tests
             Assert.Contains(Trial, html);
             Assert.Contains("<td>Total</td><td>7.5</td>", html);
             Assert.DoesNotContain("one cell", html);
+            // Note has one cell, so no grid: it is still published under its own name.
+            Assert.Equal(0, excel.XlsxToHtml(2, "Note", Path.Combine(folder, "note.html")));
+            Assert.Contains("<caption>Note</caption>\r\n<tr><td>one cell</td></tr>", File.ReadAllText(Path.Combine(folder, "note.html")));
         }
 
         [Fact]

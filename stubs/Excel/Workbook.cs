@@ -279,10 +279,16 @@ namespace Excel
         {
             this.book = book;
         }
-        /// <summary>SourceType 0 the workbook, 1 the sheet named by Sheet; HtmlType 0 static.</summary>
+        /// <summary>
+        /// SourceType 0 the workbook, 1 the sheet named by Sheet, which must exist; HtmlType 0 static.
+        /// </summary>
         public PublishObject Add(int SourceType, string Filename, string Sheet, object Source,
             int HtmlType, string DivID, string Title)
         {
+            if (SourceType == 1 && book.Book.GetSheet(Sheet) == null)
+            {
+                throw new ArgumentException("No sheet named '" + Sheet + "'.", "Sheet");
+            }
             return new PublishObject(book, Filename, SourceType == 1 ? Sheet : null, DivID, Title);
         }
     }
