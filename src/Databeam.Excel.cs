@@ -72,7 +72,7 @@ namespace EvbeVex.Databeam
         }
         /// <summary>
         /// A Databeam excel cubes array 1x1, 2x2 or 4x4 etc
-        /// (_Cells[sheet][columns,rows]).
+        /// (_Cells[sheet][rows,columns]).
         /// </summary>
         public Array[] Cells
         {
@@ -442,18 +442,18 @@ namespace EvbeVex.Databeam
                 _Cells = new Array[_Sheets.Length];
                 try
                 {
-                    // The grid is indexed [column, row] and starts with every cell set to
-                    // string.Empty.
+                    // The grid is indexed [row, column], as Excel reads it, and starts with every
+                    // cell set to string.Empty.
                     _Cells[0] = Array.CreateInstance(
                         typeof(System.String),
-                        Columns,
-                        Rows); // Max 65536 by 256.
+                        Rows,
+                        Columns); // Max 65536 by 256.
                     for (int col = 0; col < Columns; col++)
                     {
                         for (int row = 0; row < Rows; row++)
                         {
                             // for all rows.
-                            _Cells[0].SetValue(string.Empty, col, row);
+                            _Cells[0].SetValue(string.Empty, row, col);
                         }
                     }
                 }

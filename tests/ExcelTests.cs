@@ -126,7 +126,7 @@ namespace EvbeVex.Databeam.Tests
             Assert.Equal(1, excel.NewXlsFile(11, 2));
             Assert.Equal(0, excel.NewXlsFile(3, 2));
             Assert.Equal(new[] { "Sheet1" }, excel.Sheets);
-            Assert.Equal(new[] { 3, 2 }, new[] { excel.Cells[0].GetLength(0), excel.Cells[0].GetLength(1) });
+            Assert.Equal(new[] { 2, 3 }, new[] { excel.Cells[0].GetLength(0), excel.Cells[0].GetLength(1) });
             Assert.All(excel.Cells[0].Cast<object>(), cell => Assert.Equal("", cell));
         }
 
@@ -149,7 +149,7 @@ namespace EvbeVex.Databeam.Tests
         public void EditedCellsReachTheSavedFile()
         {
             string path = Path.Combine(folder, "new.xlsx");
-            excel.NewXlsFile(2, 3);
+            excel.NewXlsFile(3, 2);
             excel.Cells[0].SetValue("3", 1, 1);
             excel.Cells[0].SetValue("=B2*2", 1, 2);
             Assert.Equal(0, excel.XlsToXlsx(path));
