@@ -1973,8 +1973,6 @@ namespace EvbeVex.Databeam
             System.IO.StreamReader Html;
             try
             {
-                // The reader is never closed in this method, so the file handle stays open until
-                // the reader is finalized.
                 Html = new System.IO.StreamReader(FileName);
             }
             catch (Exception ex)
@@ -2015,6 +2013,10 @@ namespace EvbeVex.Databeam
                     // A send failure is stored with code 2 and returned, never thrown.
                     _Except = ex;
                     _ReturnCode = 2;    // Send error.
+                }
+                finally
+                {
+                    Html.Close();
                 }
             }
             else
@@ -2126,6 +2128,10 @@ namespace EvbeVex.Databeam
                 {
                     _Except = ex;
                     _ReturnCode = 2;    // Send error.
+                }
+                finally
+                {
+                    Html.Close();
                 }
             }
             else
@@ -2253,6 +2259,10 @@ namespace EvbeVex.Databeam
                 {
                     _Except = ex;
                     _ReturnCode = 2;    // Outlook error.
+                }
+                finally
+                {
+                    Html.Close();
                 }
             }
             else
