@@ -1073,6 +1073,25 @@ namespace EvbeVex.Databeam
                         objSheet);
                     objSheet = null;
                 }
+                else
+                {
+                    // A sheet without a grid is still selected, as the save takes the active one.
+                    Object objSheet = objBook.GetType().InvokeMember(
+                        "Sheets",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objBook,
+                        new Object[] { SheetIndex });
+                    objSheet.GetType().InvokeMember(
+                        "Select",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objSheet,
+                        null);
+                    ReleaseComObject(
+                        objSheet);
+                    objSheet = null;
+                }
                 try
                 {
                     Object objRange = objExcelApp.GetType().InvokeMember(
@@ -1270,6 +1289,25 @@ namespace EvbeVex.Databeam
                     ReleaseComObject(
                         objUsedRange);
                     objUsedRange = null;
+                    ReleaseComObject(
+                        objSheet);
+                    objSheet = null;
+                }
+                else
+                {
+                    // A sheet without a grid is still selected, as the save takes the active one.
+                    Object objSheet = objBook.GetType().InvokeMember(
+                        "Sheets",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objBook,
+                        new Object[] { SheetIndex });
+                    objSheet.GetType().InvokeMember(
+                        "Select",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objSheet,
+                        null);
                     ReleaseComObject(
                         objSheet);
                     objSheet = null;

@@ -191,6 +191,9 @@ namespace EvbeVex.Databeam.Tests
             string text = Both(".txt", f => excel.XlsToTxt(1, f), f => excel.XlsxToTxt(1, f));
             Assert.StartsWith("\"" + Trial, text);
             Assert.EndsWith("\"\tQty\r\nApple\t3\r\nPear\t4.5\r\nTotal\t7.5\r\n", text);
+            // Note, of one cell and so no grid, is saved itself, not the sheet saved before it.
+            Assert.Equal(0, excel.XlsxToTxt(2, Path.Combine(folder, "note.txt")));
+            Assert.DoesNotContain("Qty", File.ReadAllText(Path.Combine(folder, "note.txt")));
         }
 
         [Fact]
@@ -199,6 +202,8 @@ namespace EvbeVex.Databeam.Tests
             string text = Both(".csv", f => excel.XlsToCsv(1, f), f => excel.XlsxToCsv(1, f));
             Assert.StartsWith("\"" + Trial, text);
             Assert.EndsWith("\",Qty\r\nApple,3\r\nPear,4.5\r\nTotal,7.5\r\n", text);
+            Assert.Equal(0, excel.XlsxToCsv(2, Path.Combine(folder, "note.csv")));
+            Assert.DoesNotContain("Qty", File.ReadAllText(Path.Combine(folder, "note.csv")));
             Assert.Equal(2, excel.XlsxToCsv(1, Path.Combine(folder, "no folder", "out.csv")));
         }
 
