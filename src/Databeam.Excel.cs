@@ -935,6 +935,25 @@ namespace EvbeVex.Databeam
                         objSheet);
                     objSheet = null;
                 }
+                else
+                {
+                    // A sheet without a grid is still selected, so the text set in A1 below lands on it.
+                    Object objSheet = objBook.GetType().InvokeMember(
+                        "Sheets",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objBook,
+                        new Object[] { SheetIndex });
+                    objSheet.GetType().InvokeMember(
+                        "Select",
+                        System.Reflection.BindingFlags.GetProperty,
+                        null,
+                        objSheet,
+                        null);
+                    ReleaseComObject(
+                        objSheet);
+                    objSheet = null;
+                }
                 try
                 {
                     Object objRange = objExcelApp.GetType().InvokeMember(

@@ -180,9 +180,9 @@ namespace EvbeVex.Databeam.Tests
             Assert.Contains(Trial, html);
             Assert.Contains("<td>Total</td><td>7.5</td>", html);
             Assert.DoesNotContain("one cell", html);
-            // Note has one cell, so no grid: it is still published under its own name.
+            // Note has one cell, so no grid: it is still published, under its own name and with the trial text.
             Assert.Equal(0, excel.XlsxToHtml(2, "Note", Path.Combine(folder, "note.html")));
-            Assert.Contains("<caption>Note</caption>\r\n<tr><td>one cell</td></tr>", File.ReadAllText(Path.Combine(folder, "note.html")));
+            Assert.Contains("<caption>Note</caption>\r\n<tr><td>" + Trial, File.ReadAllText(Path.Combine(folder, "note.html")));
         }
 
         [Fact]
