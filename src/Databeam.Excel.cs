@@ -937,7 +937,8 @@ namespace EvbeVex.Databeam
                 }
                 else
                 {
-                    // A sheet without a grid is still selected, so the text set in A1 below lands on it.
+                    // A sheet without a grid is still selected, so the text set in A1 below lands
+                    // on it.
                     Object objSheet = objBook.GetType().InvokeMember(
                         "Sheets",
                         System.Reflection.BindingFlags.GetProperty,
