@@ -1145,14 +1145,14 @@ namespace EvbeVex.Databeam
                     if (Convert.ToInt32(Version) <= 9)
                     {
                         int xlTextWindows = 20,
-                            xlTabDelimited = 1;
+                            xlNoChange = 1;
                         // Format 20 is tab-delimited Windows text. Saving to text writes only the
                         // active sheet, which is the one selected above.
                         object[] arg = {
 							fileTxt,
 							xlTextWindows,
 							unknown, unknown, unknown, unknown,
-							xlTabDelimited,
+							xlNoChange,
 							unknown, unknown, unknown, unknown
 							};
                         objBook.GetType().InvokeMember(
@@ -1173,7 +1173,7 @@ namespace EvbeVex.Databeam
 							    unknown,        // writeResPassword
 							    unknown,        // readOnlyRecommended
 							    unknown,        // createBackup
-							    1,              // XlSaveAsAccessMode xlTabDelimited
+							    1,              // XlSaveAsAccessMode xlNoChange
 							    unknown,        // conflictResolution
 							    unknown,        // addToMru
 							    unknown,        // textCodePage
@@ -1198,7 +1198,7 @@ namespace EvbeVex.Databeam
 							        unknown,        // writeResPassword
 							        unknown,        // readOnlyRecommended
 							        unknown,        // createBackup
-							        1,              // XlSaveAsAccessMode xlTabDelimited
+							        1,              // XlSaveAsAccessMode xlNoChange
 							        unknown,        // conflictResolution
 							        unknown,        // addToMru
 							        unknown,        // textCodePage
@@ -1214,19 +1214,16 @@ namespace EvbeVex.Databeam
                             }
                             else   // v12+
                             {
-                                // The values are the same as in the earlier branches, 20 for the
-                                // format and 1 for the access mode, despite the different local
-                                // names.
-                                int xlTextPrinter = 1;
-                                int xlTabDelimited = 20;
+                                int xlNoChange = 1;
+                                int xlTextWindows = 20;
                                 object[] arg = {
 							    fileTxt,        // fileName
-							    xlTabDelimited, // XlFileFormat xlTextWindows
+							    xlTextWindows,  // XlFileFormat xlTextWindows
 							    unknown,        // password
 							    unknown,        // writeResPassword
 							    unknown,        // readOnlyRecommended
 							    unknown,        // createBackup
-							    xlTextPrinter,  // XlSaveAsAccessMode xlTabDelimited
+							    xlNoChange,     // XlSaveAsAccessMode xlNoChange
 							    unknown,        // conflictResolution
 							    unknown,        // addToMru
 							    unknown,        // textCodePage
@@ -1363,12 +1360,12 @@ namespace EvbeVex.Databeam
                     if (Convert.ToInt32(Version) <= 9)
                     {
                         int xlCSV = 6,
-                            xlCSVDelimiter = 1;
+                            xlNoChange = 1;
                         object[] arg = {
 							fileCsv,
 							xlCSV,
 							unknown, unknown, unknown, unknown,
-							xlCSVDelimiter,
+							xlNoChange,
 							unknown, unknown, unknown, unknown
 							};
                         objBook.GetType().InvokeMember(
@@ -1432,16 +1429,16 @@ namespace EvbeVex.Databeam
                             }
                             else
                             {
-                                int xlTextPrinter = 1,
-                                    xlCSVDelimiter = 6;
+                                int xlNoChange = 1,
+                                    xlCSV = 6;
                                 object[] arg = {
 									fileCsv,			// fileName.
-									xlCSVDelimiter,		// FileFormat XlFileFormat.
+									xlCSV,				// FileFormat XlFileFormat.
 									unknown,			// Password.
 									unknown,			// WriteResPassword.
 									unknown,			// ReadOnlyRecommended.
 									unknown,			// CreateBackup.
-									xlTextPrinter,		// AccessMode.
+									xlNoChange,			// AccessMode.
 									unknown,			// ConflictResolution.
 									unknown,			// AddToMru.
 									unknown,			// TextCodePage.
@@ -1570,13 +1567,13 @@ namespace EvbeVex.Databeam
                     // and access mode 1, and differ only in how many arguments they pass.
                     if (Convert.ToInt32(Version) <= 9)
                     {
-                        int xlTextPrinter = 1,
+                        int xlNoChange = 1,
                             xlXMLSpreadsheet = 46;
                         object[] arg = {
 							fileXml,
 							xlXMLSpreadsheet,
 							unknown, unknown, unknown, unknown,
-							xlTextPrinter,
+							xlNoChange,
 							unknown, unknown, unknown, unknown
 							};
                         objBook.GetType().InvokeMember(
@@ -1640,16 +1637,16 @@ namespace EvbeVex.Databeam
                             }
                             else
                             {
-                                int xlTextPrinter = 1,
-                                    xlTextComma = 46;
+                                int xlNoChange = 1,
+                                    xlXMLSpreadsheet = 46;
                                 object[] arg = {
 									fileXml,			// FileName.
-									xlTextComma,		// FileFormat XlFileFormat.
+									xlXMLSpreadsheet,	// FileFormat XlFileFormat.
 									unknown,			// Password.
 									unknown,			// WriteResPassword.
 									unknown,			// ReadOnlyRecommended.
 									unknown,			// CreateBackup.
-									xlTextPrinter,		// AccessMode.
+									xlNoChange,			// AccessMode.
 									unknown,			// ConflictResolution.
 									unknown,			// AddToMru.
 									unknown,			// TextCodePage.
@@ -1766,7 +1763,7 @@ namespace EvbeVex.Databeam
                     // With v12 we can convert to xlsx.
                     if (Convert.ToInt32(Version) >= 12)
                     {
-                        int xlPrinter = 1,
+                        int xlNoChange = 1,
                             xlOpenXMLWorkbook = 51;
                         // Format 51 is the Open XML workbook (.xlsx). Twelve arguments match the
                         // version 12+ SaveAs signature.
@@ -1774,7 +1771,7 @@ namespace EvbeVex.Databeam
 							fileXlsx,
 							xlOpenXMLWorkbook,
 							unknown, unknown, unknown, unknown,
-							xlPrinter,
+							xlNoChange,
 							unknown, unknown, unknown, unknown, unknown
 							};
                         objBook.GetType().InvokeMember(
@@ -1940,13 +1937,13 @@ namespace EvbeVex.Databeam
                     if (Convert.ToInt32(Version) >= 12)
                     {
                         // Format 56 is the Excel 97-2003 workbook (.xls).
-                        int xlPrinter = 1,
+                        int xlNoChange = 1,
                             xlExcel8 = 56;
                         object[] arg = {
 							fileXls,
 							xlExcel8,
 							unknown, unknown, unknown, unknown,
-							xlPrinter,
+							xlNoChange,
 							unknown, unknown, unknown, unknown, unknown
 							};
                         objBook.GetType().InvokeMember(
