@@ -812,11 +812,11 @@ namespace EvbeVex.Databeam
                         new Object[] { trialtext });
 
                     // We need the html code for the DIV wrapper.
-                    int sheetIndex = 0, htmlType = 0;
+                    int sourceType = 0, htmlType = 0;
                     // SourceType 0 with a null Sheet publishes the whole workbook. A static HTML
                     // type produces plain markup wrapped in a DIV with this id.
                     System.Object[] arg = {
-                        sheetIndex, // SourceType.
+                        sourceType, // SourceType.
                         fileHtml,   // Filename.
                         null,       // Sheet.
                         null,       // Source.
@@ -984,12 +984,12 @@ namespace EvbeVex.Databeam
 
                     // We need the html code for the DIV wrapper.
 
-                    int sheetIndex = 1;
+                    int sourceType = 1;
                     int htmlType = 0;
                     // SourceType 1 publishes only the named sheet, and Title becomes the HTML page
                     // title.
                     System.Object[] arg = {
-                        sheetIndex, // SourceType: xlSourceSheet.
+                        sourceType, // SourceType: xlSourceSheet.
                         fileHtml,   // Filename.
                         sheetTitle, // Sheet name.
                         null,       // Source.
