@@ -897,13 +897,12 @@ namespace EvbeVex.Databeam
                         null);
                     // The sheet name is captured here because the publish step below names its
                     // source sheet by that string.
-                    Object nsheetTitle = objSheet.GetType().InvokeMember(
+                    sheetTitle = objSheet.GetType().InvokeMember(
                             "Name",
                             System.Reflection.BindingFlags.GetProperty,
                             null,
                             objSheet,
-                            null);
-                    sheetTitle = nsheetTitle.ToString();
+                            null).ToString();
                     Object objUsedRange = objSheet.GetType().InvokeMember(
                         "UsedRange",
                         System.Reflection.BindingFlags.InvokeMethod,
